@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using Xunit;
+
+namespace LanmeTra.Tests
+{
+    public class LayoutFileTests
+    {
+        [Fact]
+        public void LoadReadsTemplateItemsAndEscapes()
+        {
+            string path = TestData.NewPath("layout-live.dklayout");
+            File.WriteAllLines(path, new[]
+            {
+                "TEMPLATE|Live|900|400",
+                "ITEM|PlayLive|Button|10|20|60|30|Via\\pvai\\nora|Segoe UI|9.5|1|Left|#FF0000|White",
+                "ITEM|Nota|Label|x|5|40|20|c:\\\\dir|Arial|8|0|Centro|nocolour|#00FF00",
+                "ITEM|Corta|Button|1|2"
+            });
+
+            string template; Size canvas; List<LayoutPreviewItem> items;
+            LayoutPreviewFile.Load(path, out template, out canvas, out items);
+
+            Assert.Equal("Live", template);
+            Assert.Equal(new Size(900, 400), canvas);
+            Assert.Equal(2, items.Count);
+            Assert.Equal(new Rectangle(10, 20, 60, 30), items[0].Bounds);
+            Assert.Equal("Via|vai\nora", items[0].Text);
+            Assert.Equal(9.5f, items[0].FontSize);
+            Assert.True(items[0].Bold);
+            Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), items[0].ForeColor.ToArgb());
+            Assert.Equal(0, items[1].Bounds.X);
+            Assert.Equal("c:\\dir", items[1].Text);
+            Assert.Equal(Color.Black, items[1].ForeColor);
+        }
+    }
+}
