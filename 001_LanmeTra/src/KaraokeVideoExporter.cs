@@ -112,7 +112,7 @@ namespace LanmeTra
         /// 10500 ms, the intro ends at 8000 ms and the slots are 0–2666, 2666–5333 and 5333–8000.
         /// The long cast keeps introEnd*i from overflowing.
         /// </summary>
-        static void BuildInfoTimings(List<LyricLine> lines,int songDuration,out int[] starts,out int[] ends)
+        internal static void BuildInfoTimings(List<LyricLine> lines,int songDuration,out int[] starts,out int[] ends)
         {
             starts=new int[lines.Count];
             ends=new int[lines.Count];
@@ -210,7 +210,7 @@ namespace LanmeTra
             return end;
         }
 
-        static int GetLineEnd(LyricLine line)
+        internal static int GetLineEnd(LyricLine line)
         {
             int end=Math.Max(line.TimeMs,line.EndMs);
             // A line is treated as running 900 ms past its last syllable's start.
