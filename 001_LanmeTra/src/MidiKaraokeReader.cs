@@ -13,8 +13,8 @@ namespace LanmeTra
     {
         public const string TapSyncMarker = "@WELNEVIA_TAPSYNC";
 
-        private static readonly string[] EnglishRoots = { "C", "C#", "D", "Eb", "E", "F", "F#", "G", "Ab", "A", "Bb", "B" };
-        private static readonly string[] ItalianRoots = { "Do", "Do#", "Re", "Mib", "Mi", "Fa", "Fa#", "Sol", "Lab", "La", "Sib", "Si" };
+        internal static readonly string[] EnglishRoots = { "C", "C#", "D", "Eb", "E", "F", "F#", "G", "Ab", "A", "Bb", "B" };
+        internal static readonly string[] ItalianRoots = { "Do", "Do#", "Re", "Mib", "Mi", "Fa", "Fa#", "Sol", "Lab", "La", "Sib", "Si" };
         private static readonly string[] ChordSuffixes = { "", "m", "7", "m7", "maj7", "dim", "sus4" };
         private static readonly int[][] ChordShapes =
         {
