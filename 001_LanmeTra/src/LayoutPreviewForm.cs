@@ -82,7 +82,7 @@ namespace LanmeTra
         /// Any kind not matched below, including Title and Panel, becomes a Label. Only Title and
         /// Panel labels get a border.
         /// </summary>
-        private static Control CreateControl(LayoutPreviewItem item)
+        internal static Control CreateControl(LayoutPreviewItem item)
         {
             Control ctrl;
             if (item.Kind == "Button")

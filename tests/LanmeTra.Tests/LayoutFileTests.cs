@@ -34,5 +34,45 @@ namespace LanmeTra.Tests
             Assert.Equal("c:\\dir", items[1].Text);
             Assert.Equal(Color.Black, items[1].ForeColor);
         }
+    
+        [Fact]
+        public void EditorSaveReadsBackThroughTheLoader()
+        {
+            string path = TestData.NewPath("layout-live.dklayout");
+            File.WriteAllLines(path, new[] { "TEMPLATE|Live|900|400", "ITEM|PlayLive|Button|10|20|60|30|Via|Segoe UI|9.5|1|Left|#FF0000|White" });
+            using (LayoutEditorForm editor = new LayoutEditorForm(path))
+            {
+                editor.Items[0].Text = "Via|vai\r\nora\\";
+                editor.Items.Add(new LayoutEditorItem { Name = "Nota", Type = "Label", Text = "riga 1\nriga 2", X = 5, Y = 6, W = 70, H = 22, FontName = "Arial", FontSize = 10.25f, Alignment = "Right", ForeColor = Color.Navy, BackColor = Color.Yellow });
+                editor.Save(path);
+            }
+
+            string template; Size canvas; List<LayoutPreviewItem> items;
+            LayoutPreviewFile.Load(path, out template, out canvas, out items);
+
+            Assert.Equal("Live", template);
+            Assert.Equal(new Size(900, 400), canvas);
+            Assert.Equal(new[] { "PlayLive", "Nota" }, items.ConvertAll(i => i.Name));
+            Assert.Equal("Via|vai\r\nora\\", items[0].Text);
+            Assert.Equal("riga 1\nriga 2", items[1].Text);
+            Assert.Equal(new Rectangle(5, 6, 70, 22), items[1].Bounds);
+            Assert.Equal(10.25f, items[1].FontSize);
+            Assert.Equal("Right", items[1].Align);
+            Assert.Equal(Color.Navy.ToArgb(), items[1].ForeColor.ToArgb());
+            Assert.True(items[0].Bold);
+        }
+
+        [Theory]
+        [InlineData("layout-player.dklayout", "Player")]
+        [InlineData("Layout-Playlist.dklayout", "Playlist")]
+        [InlineData("layout-midi.dklayout", "Midi")]
+        public void AMissingFileStartsANewLayoutOfItsTemplate(string fileName, string template)
+        {
+            using (LayoutEditorForm editor = new LayoutEditorForm(TestData.NewPath(fileName)))
+            {
+                Assert.Equal(template, editor.Template);
+                Assert.NotEmpty(editor.Items);
+            }
+        }
     }
 }
