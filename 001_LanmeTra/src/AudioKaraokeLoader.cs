@@ -262,13 +262,13 @@ namespace LanmeTra
             return result;
         }
 
-        private static string FromBase64(string text)
+        internal static string FromBase64(string text)
         {
             try { return Encoding.UTF8.GetString(Convert.FromBase64String(text ?? "")); }
             catch { return ""; }
         }
 
-        private static string ToBase64(string text)
+        internal static string ToBase64(string text)
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(text ?? ""));
         }

@@ -905,12 +905,20 @@ namespace LanmeTra
                     suffix++;
                 }
 
-                _playlist.Items.Clear();
-                _songSettings.Clear();
-                foreach (string path in importedPaths)
-                    AddPlaylistPath(path);
-                if (_playlist.Items.Count > 0)
-                    _playlist.SelectedIndex = 0;
+                _loadingPlaylistItems = true;
+                try
+                {
+                    _playlist.Items.Clear();
+                    _songSettings.Clear();
+                    foreach (string path in importedPaths)
+                        AddPlaylistPath(path);
+                    if (_playlist.Items.Count > 0)
+                        _playlist.SelectedIndex = 0;
+                }
+                finally
+                {
+                    _loadingPlaylistItems = false;
+                }
 
                 // The name is set before saving, so the imported items go to the new file and not
                 // to the previous playlist.
