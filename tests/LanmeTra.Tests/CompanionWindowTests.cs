@@ -55,7 +55,7 @@ namespace LanmeTra.Tests
                 piano.SetSong(ChordSong());
                 Assert.Equal(new[] { 48, 64, 67 }, Enumerable.Range(0, 128).Where(k => piano.SoundingKeys(1000)[k]));
                 Assert.Equal(new[] { 45, 60, 64 }, Enumerable.Range(0, 128).Where(k => piano.SoundingKeys(2000)[k]));
-                Assert.Empty(Enumerable.Range(0, 128).Where(k => piano.SoundingKeys(5100)[k]));
+                Assert.DoesNotContain(true, piano.SoundingKeys(5100));
             }
         }
 
