@@ -439,8 +439,10 @@ namespace LanmeTra
                 foreach (KeyValuePair<int, int> volume in state.TrackVolumes) _midiInfoTrackVolumes[volume.Key] = volume.Value;
             }
             ApplyMidiPlaybackControls();
-            // A rendered SoundFont WAV cannot be remixed, so this is said once per song.
-            if (!_suppressSoundFontMixerWarning && !_soundFontMixerWarningShown && (_soundFontLiveEnabled || _currentIsSoundFontAudio))
+            // A rendered SoundFont WAV cannot be remixed, so a mix asked for is answered once per
+            // song.
+            bool mixAsked = _midiInfoMutedTracks.Count > 0 || _midiInfoSoloTracks.Count > 0 || _midiInfoTrackVolumes.Count > 0;
+            if (mixAsked && !_suppressSoundFontMixerWarning && !_soundFontMixerWarningShown && (_soundFontLiveEnabled || _currentIsSoundFontAudio))
             {
                 _soundFontMixerWarningShown = true;
                 MessageBox.Show(this, "Con la SoundFont SF2 il brano suona come audio gia generato: le modifiche del mixer tracce valgono per l'uscita MIDI e per le copie salvate.", "SoundFont SF2", MessageBoxButtons.OK, MessageBoxIcon.Information);
