@@ -7,7 +7,7 @@ namespace LanmeTra.Tests
 {
     public class CompanionWindowTests
     {
-        private static MidiSong ChordSong()
+        internal static MidiSong ChordSong()
         {
             string path = new MidiBuilder()
                 .Track()

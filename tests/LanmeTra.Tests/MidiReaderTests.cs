@@ -83,14 +83,7 @@ namespace LanmeTra.Tests
         [Fact]
         public void ChordsAreNamedPerBeatInBothNamingsWithBars()
         {
-            string path = new MidiBuilder()
-                .Track()
-                .Note(0, 1920, 0, 48).Note(0, 1920, 0, 64).Note(0, 1920, 0, 67)
-                .Note(1920, 1920, 0, 45).Note(1920, 1920, 0, 60).Note(1920, 1920, 0, 64)
-                .Note(3840, 960, 0, 43).Note(3840, 960, 0, 59).Note(3840, 960, 0, 62).Note(3840, 960, 0, 65)
-                .Note(0, 4800, 9, 38)
-                .Save("accordi.mid");
-            MidiSong song = new MidiKaraokeReader().Read(path);
+            MidiSong song = CompanionWindowTests.ChordSong();
 
             var chords = MidiKaraokeReader.BuildChords(song.ChordSourceNotes, song.ChordTempoEvents, song.Division, new System.Collections.Generic.List<int> { 0 });
 
