@@ -243,6 +243,9 @@ namespace LanmeTra
         {
             List<LyricLine> rows = new List<LyricLine>();
             if (_lines.Count == 0) return rows;
+            int firstKaraoke = _lines.FindIndex(l => !l.IsInfo);
+            int lastKaraoke = _lines.FindLastIndex(l => !l.IsInfo);
+            Func<int, bool> infoAllowed = index => _introOutro || (firstKaraoke >= 0 && index > firstKaraoke && index < lastKaraoke);
             LyricLine last = _karaoke.Count > 0 ? _karaoke[_karaoke.Count - 1] : null;
             bool over = last == null || ms > Math.Max(KaraokeVideoExporter.GetLineEnd(last) + 1800, last.TimeMs + 4500);
             if (_mode == 2)
@@ -258,24 +261,16 @@ namespace LanmeTra
                 }
                 for (int i = 0; i < _lines.Count; i++)
                 {
-                    if (_lines[i].IsInfo && ms >= _infoStarts[i] && ms < _infoEnds[i] && InfoAllowed(i)) rows.Add(_lines[i]);
+                    if (_lines[i].IsInfo && ms >= _infoStarts[i] && ms < _infoEnds[i] && infoAllowed(i)) rows.Add(_lines[i]);
                 }
                 return rows.Where(r => r != null).ToList();
             }
-            List<LyricLine> lines = _lines.Where((l, i) => !l.IsInfo || InfoAllowed(i)).ToList();
+            List<LyricLine> lines = _lines.Where((l, i) => !l.IsInfo || infoAllowed(i)).ToList();
             if (over && !_introOutro) return rows;
             int c = Math.Max(0, lines.FindLastIndex(l => l.TimeMs <= ms));
             int count = _mode == 4 ? 4 : Math.Max(1, (int)(ClientSize.Height / Math.Max(1f, LineHeight(9))));
             int from = _mode == 4 ? c : Math.Max(0, Math.Min(c - count / 2, lines.Count - count));
             return lines.Skip(from).Take(count).ToList();
-        }
-
-        private bool InfoAllowed(int index)
-        {
-            if (_introOutro) return true;
-            int first = _lines.FindIndex(l => !l.IsInfo);
-            int last = _lines.FindLastIndex(l => !l.IsInfo);
-            return first >= 0 && index > first && index < last;
         }
 
         internal static int SungSyllables(LyricLine line, int ms)

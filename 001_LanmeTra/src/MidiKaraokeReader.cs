@@ -29,7 +29,6 @@ namespace LanmeTra
             song.ChordTempoEvents = file.Tempos();
 
             ReadNotes(file, song);
-            ReadTrackInfo(file, song);
 
             List<SmfEvent> texts = file.TextEvents();
             for (int id = 0; id < texts.Count; id++)
@@ -37,6 +36,8 @@ namespace LanmeTra
                 SmfEvent ev = texts[id];
                 song.InfoEvents.Add(new MidiInfoEvent { Id = id, Track = ev.Track, Tick = ev.Tick, Type = ev.MetaType, TypeName = TypeName(ev.MetaType), Text = ev.Text });
             }
+
+            ReadTrackInfo(file.Tracks.Count, song);
 
             MidiInfoEvent title = song.InfoEvents.Where(e => e.Type == 0x03 && !string.IsNullOrWhiteSpace(e.Text)).OrderBy(e => e.Track == 0 ? 0 : 1).ThenBy(e => e.Tick).FirstOrDefault();
             song.Title = title != null ? title.Text.Trim() : Path.GetFileNameWithoutExtension(path);
@@ -85,19 +86,19 @@ namespace LanmeTra
             song.ChordSourceNotes = notes;
         }
 
-        private static void ReadTrackInfo(SmfFile file, MidiSong song)
+        /// <summary>
+        /// One entry per MTrk, linked to the track's first name (0x03) and instrument (0x04)
+        /// events by their Id.
+        /// </summary>
+        private static void ReadTrackInfo(int trackCount, MidiSong song)
         {
-            int id = 0;
-            for (int t = 0; t < file.Tracks.Count; t++)
+            for (int t = 0; t < trackCount; t++)
             {
                 MidiTrackInfoEvent info = new MidiTrackInfoEvent { Track = t };
-                foreach (SmfEvent ev in file.Tracks[t])
-                {
-                    if (!ev.IsText) continue;
-                    if (ev.MetaType == 0x03 && info.TrackNameId < 0) { info.TrackNameId = id; info.TrackName = ev.Text.Trim(); }
-                    if (ev.MetaType == 0x04 && info.InstrumentNameId < 0) { info.InstrumentNameId = id; info.InstrumentName = ev.Text.Trim(); }
-                    id++;
-                }
+                MidiInfoEvent name = song.InfoEvents.FirstOrDefault(e => e.Track == t && e.Type == 0x03);
+                MidiInfoEvent instrument = song.InfoEvents.FirstOrDefault(e => e.Track == t && e.Type == 0x04);
+                if (name != null) { info.TrackNameId = name.Id; info.TrackName = name.Text.Trim(); }
+                if (instrument != null) { info.InstrumentNameId = instrument.Id; info.InstrumentName = instrument.Text.Trim(); }
                 song.TrackInfoEvents.Add(info);
             }
         }

@@ -246,8 +246,9 @@ namespace LanmeTra
 
         public List<MidiTempo> Tempos()
         {
-            return AllEvents()
+            return Tracks.SelectMany(t => t)
                 .Where(e => e.IsMeta && e.MetaType == 0x51 && e.Data.Length >= 3)
+                .OrderBy(e => e.Tick)
                 .Select(e => new MidiTempo { Tick = e.Tick, MicrosecondsPerQuarter = (e.Data[0] << 16) | (e.Data[1] << 8) | e.Data[2] })
                 .ToList();
         }
