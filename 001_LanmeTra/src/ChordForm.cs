@@ -71,7 +71,7 @@ namespace LanmeTra
             _tracks.Columns.Add(new DataGridViewTextBoxColumn { Name = "Traccia", HeaderText = "Traccia", FillWeight = 60, ReadOnly = true });
             _tracks.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Acc", HeaderText = "Acc.", FillWeight = 16 });
             _tracks.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Audio", HeaderText = "Audio", FillWeight = 16 });
-            _tracks.CurrentCellDirtyStateChanged += delegate { if (_tracks.IsCurrentCellDirty) _tracks.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+            _tracks.CellContentClick += delegate { if (_tracks.CurrentCell is DataGridViewCheckBoxCell) _tracks.EndEdit(); };
             _tracks.CellValueChanged += TrackCheckChanged;
             root.Controls.Add(_tracks, 0, 2);
             AppTheme.ApplyToForm(this);

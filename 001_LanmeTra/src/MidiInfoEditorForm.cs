@@ -80,7 +80,7 @@ namespace LanmeTra
             grid.AllowUserToDeleteRows = false;
             grid.RowHeadersVisible = false;
             grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
-            grid.CurrentCellDirtyStateChanged += delegate { if (grid.IsCurrentCellDirty && grid.CurrentCell is DataGridViewCheckBoxCell) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+            grid.CellContentClick += delegate { if (grid.CurrentCell is DataGridViewCheckBoxCell) grid.EndEdit(); };
         }
 
         public void SetSong(MidiSong song, string path)
