@@ -13,16 +13,17 @@ namespace LanmeTra
     /// "Editor Layout": edits a .dklayout file. The item list and a canvas show the items where
     /// they stand; the PropertyGrid edits the selected one; Save writes the format that
     /// LayoutPreviewFile.Load reads. A missing file starts a new layout of the template its name
-    /// implies (Player, Playlist, Live, Midi), holding every item that screen recognises.
+    /// implies (Player, Playlist, Live, Midi), holding every item that screen recognises; an entry
+    /// "Name=Caption" starts the item with the caption the built-in window shows.
     /// </summary>
     internal sealed class LayoutEditorForm : Form
     {
         private static readonly Dictionary<string, string[]> TemplateItems = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
         {
-            { "Player", new[] { "LogoMelraFen", "TitoloBrano", "TempoTrascorso", "LineaTempo", "TempoRimanente", "Play", "Pausa", "Stop", "Riavvia", "Back10", "Forward10", "Fade", "AutoVol", "Aiuto", "Rosso", "Giallo", "Verde", "Magenta", "Tracce", "PlaylistToggle", "KaraokeToggle", "Live", "DueRighe", "QuattroRighe", "Graf", "CantoSharp", "Accordi", "AccSharp", "TitSharp", "IntroSharp", "LitSharp", "Salmi", "TapSync", "Piano", "SF2", "LayoutEditor", "Comandi", "KeyMinus", "KeyZero", "KeyPlus", "KeyBox", "Tonalita", "Bpm", "MidiOutLabel", "MidiOutCombo", "FontCombo", "VistaCombo" } },
-            { "Playlist", new[] { "TitoloFinestra", "PlaylistCombo", "NuovaPlaylist", "RinominaPlaylist", "EliminaPlaylist", "ImportaVanBasco", "ListaBrani", "SuPlaylist", "GiuPlaylist", "RimuoviPlaylist", "TestoPlaylist", "PreferitiPlaylist", "CopiaPreferiti", "AggiungiUno", "AggiungiTutti", "TogliUno", "SvuotaPlaylist", "CercaLabel", "CercaTesto", "CercaNelTesto", "Percorso", "AggiornaCartella", "ScegliCartella", "Desktop", "Documenti", "Download", "Musica", "Video", "Salmi", "ElencoFile" } },
-            { "Live", new[] { "TitoloLive", "TempoTrascorsoLive", "LineaTempoLive", "TempoRimanenteLive", "PlayLive", "PausaLive", "StopLive", "RiavviaLive", "Back10Live", "Forward10Live", "FadeLive", "AccSharpLive", "FinestreLive", "KeyMinusLive", "KeyZeroLive", "KeyPlusLive", "KeyTextLive", "MidiOutLive", "FontLive", "ListaLive" } },
-            { "Midi", new[] { "MidiOutCombo", "EditorTracks", "Servizi", "Bpm", "Trasponi", "KeyMinus", "KeyZero", "KeyPlus", "Salva", "PulisciSilenzi", "Format1", "NoProgram" } }
+            { "Player", new[] { "LogoMelraFen=" + AppInfo.ProductName, "TitoloBrano=Nessun MIDI caricato", "TempoTrascorso=00:00", "LineaTempo", "TempoRimanente=-00:00", "Play", "Pausa", "Stop", "Riavvia", "Back10", "Forward10", "Fade", "AutoVol", "Aiuto=?", "Rosso=R", "Giallo=G", "Verde=V", "Magenta=M", "Tracce=Output", "PlaylistToggle=PL", "KaraokeToggle=KAR", "Live", "DueRighe=2", "QuattroRighe=4", "Graf", "CantoSharp=Canto#", "Accordi", "AccSharp=Acc#", "TitSharp=Tit#", "IntroSharp=Intro#", "LitSharp=Lit#", "Salmi", "TapSync", "Piano", "SF2", "LayoutEditor=Ed", "Comandi", "KeyMinus=Key-", "KeyZero=0", "KeyPlus=Key+", "KeyBox=Tono 0", "Tonalita=Tonalità: C", "Bpm=BPM --", "MidiOutLabel=Midi", "MidiOutCombo", "FontCombo", "VistaCombo" } },
+            { "Playlist", new[] { "TitoloFinestra=Nessun MIDI caricato", "PlaylistCombo", "NuovaPlaylist=Nuova", "RinominaPlaylist=Rinomina", "EliminaPlaylist=Elimina", "ImportaVanBasco=Importa VB", "ListaBrani", "SuPlaylist=Su", "GiuPlaylist=Giu", "RimuoviPlaylist=Rimuovi", "TestoPlaylist=Testo", "PreferitiPlaylist=Preferiti", "CopiaPreferiti", "AggiungiUno=<", "AggiungiTutti=< Tutti", "TogliUno=>", "SvuotaPlaylist=Svuota >", "CercaLabel=Cerca", "CercaTesto", "CercaNelTesto=Testo", "Percorso", "AggiornaCartella=Agg.", "ScegliCartella=Dir", "Desktop=Desk", "Documenti=Doc", "Download=Down", "Musica=Mus", "Video=Vid", "Salmi=Sal", "ElencoFile" } },
+            { "Live", new[] { "TitoloLive=MelraFen 2026", "TempoTrascorsoLive=00:00", "LineaTempoLive", "TempoRimanenteLive=-00:00", "PlayLive", "PausaLive", "StopLive", "RiavviaLive", "Back10Live", "Forward10Live", "FadeLive=Fade", "AccSharpLive=Acc#", "FinestreLive=Finestre", "KeyMinusLive=Key-", "KeyZeroLive=0", "KeyPlusLive=Key+", "KeyTextLive=Tono 0", "MidiOutLive", "FontLive", "ListaLive" } },
+            { "Midi", new[] { "MidiOutCombo", "EditorTracks=Editor Tracce", "Servizi", "Bpm=BPM", "Trasponi", "KeyMinus=Key-", "KeyZero=0", "KeyPlus=Key+", "Salva", "PulisciSilenzi=Pulisci silenzi", "Format1=Format 0 > 1", "NoProgram=No Program" } }
         };
 
         private readonly string _path;
@@ -108,13 +109,14 @@ namespace LanmeTra
                 _template = name.Contains("layout-playlist") ? "Playlist" : name.Contains("layout-live") ? "Live" : name.Contains("layout-midi") ? "Midi" : "Player";
                 _canvasSize = _template == "Playlist" ? new Size(900, 600) : _template == "Live" ? new Size(780, 420) : _template == "Midi" ? new Size(600, 260) : new Size(780, 310);
                 int x = 8, y = 8;
-                foreach (string item in TemplateItems[_template])
+                foreach (string entry in TemplateItems[_template])
                 {
+                    string item = entry.Split('=')[0];
                     string kind = Kind(item);
                     int w = kind == "Title" || kind == "Slider" ? _canvasSize.Width - 16 : kind == "List" ? 300 : kind == "Combo" ? 150 : 84;
                     int h = kind == "List" ? 160 : 28;
                     if (x + w > _canvasSize.Width - 8) { x = 8; y += 34; }
-                    _items.Add(new LayoutEditorItem { Name = item, Type = kind, Text = item, X = x, Y = y, W = w, H = h, FontName = "Segoe UI", FontSize = 9f, Bold = kind == "Title", Alignment = "Center", ForeColor = kind == "Title" ? Color.White : Color.Black, BackColor = kind == "Title" ? AppTheme.TitleBarBackground : Color.White });
+                    _items.Add(new LayoutEditorItem { Name = item, Type = kind, Text = entry.Substring(entry.IndexOf('=') + 1), X = x, Y = y, W = w, H = h, FontName = "Segoe UI", FontSize = 9f, Bold = kind == "Title", Alignment = "Center", ForeColor = kind == "Title" ? Color.White : Color.Black, BackColor = kind == "Title" ? AppTheme.TitleBarBackground : Color.White });
                     x += w + 6;
                     if (h > 34) { x = 8; y += h + 6; }
                 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace LanmeTra.Tests
@@ -63,15 +64,16 @@ namespace LanmeTra.Tests
         }
 
         [Theory]
-        [InlineData("layout-player.dklayout", "Player")]
-        [InlineData("Layout-Playlist.dklayout", "Playlist")]
-        [InlineData("layout-midi.dklayout", "Midi")]
-        public void AMissingFileStartsANewLayoutOfItsTemplate(string fileName, string template)
+        [InlineData("layout-player.dklayout", "Player", "PlaylistToggle", "PL", "Play")]
+        [InlineData("Layout-Playlist.dklayout", "Playlist", "AggiungiTutti", "< Tutti", "CopiaPreferiti")]
+        [InlineData("layout-midi.dklayout", "Midi", "Format1", "Format 0 > 1", "Servizi")]
+        public void AMissingFileStartsANewLayoutOfItsTemplateWithTheBuiltInCaptions(string fileName, string template, string item, string caption, string uncaptioned)
         {
             using (LayoutEditorForm editor = new LayoutEditorForm(TestData.NewPath(fileName)))
             {
                 Assert.Equal(template, editor.Template);
-                Assert.NotEmpty(editor.Items);
+                Assert.Equal(caption, editor.Items.Single(i => i.Name == item).Text);
+                Assert.Equal(uncaptioned, editor.Items.Single(i => i.Name == uncaptioned).Text);
             }
         }
     }
