@@ -11,8 +11,10 @@ namespace LanmeTra.Tests
 {
     /// <summary>
     /// Drives MainForm's own private members by reflection, on a form that is built but never
-    /// shown. The tests of this class run one after another and share the isolated data folder.
+    /// shown. The tests of this class run one after another and share the isolated data folder;
+    /// they share the MIDI log with PlaybackTests.
     /// </summary>
+    [Collection("MIDI log")]
     public class MainFormTests
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
@@ -136,6 +138,62 @@ namespace LanmeTra.Tests
                 ControlledMidiPlayer player = Get<ControlledMidiPlayer>(form, "_player");
                 HashSet<int> silenced = (HashSet<int>)typeof(ControlledMidiPlayer).GetField("_silencedTracks", Any).GetValue(player);
                 Assert.Equal(new[] { 0, 1, 3, 4 }, silenced.OrderBy(t => t));
+            }
+        }
+
+        [Fact]
+        public void FolderSearchListsSongsByNameAndWithTestoByTheirSungWords()
+        {
+            string folder = Path.GetDirectoryName(MidiReaderTests.KarFile());
+            File.Move(new MidiBuilder().Track().Meta(0, 0x01, "@KMIDI KARAOKE FILE").Meta(480, 0x01, "\\Lu").Meta(720, 0x01, "na ").Meta(960, 0x01, "rossa").Save("a.kar"), Path.Combine(folder, "Luna rossa.kar"));
+            File.Move(new MidiBuilder().Track().Note(0, 480, 0, 60).Save("b.mid"), Path.Combine(folder, "Sole.mid"));
+            using (MainForm form = NewMainForm())
+            {
+                Set(form, "_currentFolder", folder);
+                Set(form, "_folderSearchInsideText", false);
+                TextBox search = Get<TextBox>(form, "_folderSearch");
+                Func<object[]> listed = () => Get<ListBox>(form, "_folderFiles").Items.Cast<object>().Select(i => i.GetType().GetProperty("Name").GetValue(i)).ToArray();
+
+                search.Text = "LUNA";
+                Assert.Equal(new object[] { "Luna rossa.kar" }, listed());
+                search.Text = "mondo";
+                Assert.Empty(listed());
+                Call(form, "ToggleFolderTextSearch");
+                Assert.Equal(new object[] { "prova.kar  [testo]" }, listed());
+            }
+        }
+
+        [Fact]
+        public void TheLiveWindowPlaysTheSongChosenInItsList()
+        {
+            string log = TestData.NewPath("live.log");
+            Environment.SetEnvironmentVariable("WINMM_STANDIN_MIDI_LOG", log);
+            string first = MidiReaderTests.KarFile();
+            string second = new MidiBuilder().Track().Tempo(0, 500000).Track().Note(0, 200, 2, 72).Note(240, 200, 2, 74).Save("live.mid");
+            try
+            {
+                using (MainForm form = NewMainForm())
+                {
+                    ListBox playlist = Get<ListBox>(form, "_playlist");
+                    Type itemType = typeof(MainForm).GetNestedType("PlaylistItem", BindingFlags.NonPublic);
+                    playlist.Items.Clear();
+                    playlist.Items.Add(Activator.CreateInstance(itemType, first, null));
+                    playlist.Items.Add(Activator.CreateInstance(itemType, second, null));
+                    Call(form, "ShowLiveWindow");
+                    LiveForm live = Get<LiveForm>(form, "_liveWindow");
+
+                    live.SelectedIndex = 1;
+                    ((EventHandler)typeof(LiveForm).GetField("PlayClicked", Any).GetValue(live))(live, EventArgs.Empty);
+                    System.Threading.Thread.Sleep(600);
+                    Call(form, "StopSong");
+                    live.Hide();
+                }
+                string[] noteOns = File.ReadAllLines(log).Select(l => l.Split(' ')).Where(p => p.Length == 4 && p[1].StartsWith("9") && p[3] != "00").Select(p => p[1] + " " + p[2]).ToArray();
+                Assert.Equal(new[] { "92 48", "92 4A" }, noteOns);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINMM_STANDIN_MIDI_LOG", null);
             }
         }
     }

@@ -12,6 +12,7 @@ namespace LanmeTra.Tests
     /// Plays through the winmm stand-in, which logs every short message with its time to the file
     /// named by WINMM_STANDIN_MIDI_LOG. The tests of this class run one after another.
     /// </summary>
+    [Collection("MIDI log")]
     public class PlaybackTests : IDisposable
     {
         private readonly string _log = TestData.NewPath("midi.log");
