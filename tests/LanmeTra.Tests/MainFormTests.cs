@@ -184,7 +184,7 @@ namespace LanmeTra.Tests
 
                     live.SelectedIndex = 1;
                     ((EventHandler)typeof(LiveForm).GetField("PlayClicked", Any).GetValue(live))(live, EventArgs.Empty);
-                    System.Threading.Thread.Sleep(600);
+                    System.Threading.Thread.Sleep(1000);
                     Call(form, "StopSong");
                     live.Hide();
                 }
