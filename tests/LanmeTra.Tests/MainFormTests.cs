@@ -188,7 +188,7 @@ namespace LanmeTra.Tests
                     Call(form, "StopSong");
                     live.Hide();
                 }
-                string[] noteOns = File.ReadAllLines(log).Select(l => l.Split(' ')).Where(p => p.Length == 4 && p[1].StartsWith("9") && p[3] != "00").Select(p => p[1] + " " + p[2]).ToArray();
+                string[] noteOns = PlaybackTests.NoteOns(PlaybackTests.ReadLog(log)).Select(m => m.Status.ToString("X2") + " " + m.Data1.ToString("X2")).ToArray();
                 Assert.Equal(new[] { "92 48", "92 4A" }, noteOns);
             }
             finally

@@ -29,7 +29,7 @@ namespace LanmeTra.Tests
             Environment.SetEnvironmentVariable("WINMM_STANDIN_MIDI_LOG", null);
         }
 
-        private sealed class Message
+        internal sealed class Message
         {
             public double Ms;
             public int Status, Data1, Data2;
@@ -38,13 +38,18 @@ namespace LanmeTra.Tests
 
         private List<Message> Log()
         {
-            if (!File.Exists(_log)) return new List<Message>();
-            return File.ReadAllLines(_log).Select(line => line.Split(' ')).Select(p => p[1] == "RESET"
+            return ReadLog(_log);
+        }
+
+        internal static List<Message> ReadLog(string path)
+        {
+            if (!File.Exists(path)) return new List<Message>();
+            return File.ReadAllLines(path).Select(line => line.Split(' ')).Select(p => p[1] == "RESET"
                 ? new Message { Ms = double.Parse(p[0], CultureInfo.InvariantCulture), Reset = true }
                 : new Message { Ms = double.Parse(p[0], CultureInfo.InvariantCulture), Status = Convert.ToInt32(p[1], 16), Data1 = Convert.ToInt32(p[2], 16), Data2 = Convert.ToInt32(p[3], 16) }).ToList();
         }
 
-        private static List<Message> NoteOns(IEnumerable<Message> log)
+        internal static List<Message> NoteOns(IEnumerable<Message> log)
         {
             return log.Where(m => !m.Reset && (m.Status & 0xF0) == 0x90 && m.Data2 > 0).ToList();
         }
