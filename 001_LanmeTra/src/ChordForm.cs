@@ -105,7 +105,7 @@ namespace LanmeTra
             _current = -1;
             FillTracks(song == null ? null : song.ChordTracks);
             _view.Invalidate();
-            if (hadAudibleChoice && AudibleTracksChanged != null) AudibleTracksChanged(new List<int>());
+            if (hadAudibleChoice && AudibleTracksChanged != null) AudibleTracksChanged(null);
         }
 
         /// <summary>
@@ -221,7 +221,7 @@ namespace LanmeTra
             else if (column == "Audio")
             {
                 List<int> audible = Rows().Where(r => (bool)r.Cells["Audio"].Value).Select(r => (int)r.Tag).ToList();
-                if (audible.Count == _tracks.Rows.Count) audible.Clear();
+                if (audible.Count == _tracks.Rows.Count) audible = null;
                 if (AudibleTracksChanged != null) AudibleTracksChanged(audible);
             }
         }

@@ -16,9 +16,10 @@ namespace LanmeTra
     internal sealed partial class MainForm : Form, IMessageFilter
     {
         /// <summary>
-        /// The tracks the chord window's "Audio" switches leave audible; empty means all.
+        /// The tracks the chord window's "Audio" switches leave audible among those it lists;
+        /// null means all.
         /// </summary>
-        private readonly List<int> _audibleTracks = new List<int>();
+        private List<int> _audibleTracks;
 
         private static string DataFolder
         {
@@ -404,8 +405,8 @@ namespace LanmeTra
         }
 
         /// <summary>
-        /// Silences the muted tracks, the song's tracks outside a solo or outside the chord
-        /// window's audible choice, and the vocal track while Canto# is on; the editor's volumes
+        /// Silences the muted tracks, the song's tracks outside a solo, the chord window's tracks
+        /// outside its audible choice, and the vocal track while Canto# is on; the editor's volumes
         /// go with them.
         /// </summary>
         private void ApplyMidiPlaybackControls()
@@ -418,7 +419,7 @@ namespace LanmeTra
                 songTracks.UnionWith(_song.ChordSourceNotes.Select(n => n.Track));
             }
             if (_midiInfoSoloTracks.Count > 0) silenced.UnionWith(songTracks.Where(t => !_midiInfoSoloTracks.Contains(t)));
-            if (_audibleTracks.Count > 0) silenced.UnionWith(songTracks.Where(t => !_audibleTracks.Contains(t)));
+            if (_audibleTracks != null && _song != null) silenced.UnionWith(_song.ChordTrackInfos.Select(i => i.Track).Where(t => !_audibleTracks.Contains(t)));
             if (_vocalCutEnabled)
             {
                 int vocal = GetCurrentVocalTrack();
@@ -458,8 +459,7 @@ namespace LanmeTra
 
         private void ApplyAudibleTracks(List<int> audible)
         {
-            _audibleTracks.Clear();
-            if (audible != null) _audibleTracks.AddRange(audible);
+            _audibleTracks = audible;
             ApplyMidiPlaybackControls();
         }
 

@@ -136,8 +136,16 @@ namespace LanmeTra.Tests
                 Call(form, "ApplyMidiPlaybackControls");
 
                 ControlledMidiPlayer player = Get<ControlledMidiPlayer>(form, "_player");
-                HashSet<int> silenced = (HashSet<int>)typeof(ControlledMidiPlayer).GetField("_silencedTracks", Any).GetValue(player);
-                Assert.Equal(new[] { 0, 1, 3, 4 }, silenced.OrderBy(t => t));
+                Func<int[]> silenced = () => ((HashSet<int>)typeof(ControlledMidiPlayer).GetField("_silencedTracks", Any).GetValue(player)).OrderBy(t => t).ToArray();
+                Assert.Equal(new[] { 0, 1, 3, 4 }, silenced());
+
+                // The chord window lists tracks 2 and 3; its Audio choice leaves the drums (4) alone.
+                Call(form, "ApplyMidiInfoSoloTracks", new HashSet<int>());
+                Call(form, "ApplyAudibleTracks", new List<int> { 3 });
+                Assert.Equal(new[] { 1, 2, 3 }, silenced());
+                Set(form, "_vocalCutEnabled", false);
+                Call(form, "ApplyAudibleTracks", new List<int>());
+                Assert.Equal(new[] { 1, 2, 3 }, silenced());
             }
         }
 
