@@ -75,14 +75,15 @@ namespace LanmeTra
                 }
                 else if (line.StartsWith("ColoreTesto:", StringComparison.OrdinalIgnoreCase))
                 {
-                    // If parsing fails, TryParse still writes 0 into the field, so a malformed
-                    // colour becomes 0, not the white default.
-                    int.TryParse(line.Substring(12).Trim(), out document.TextColorArgb);
+                    // A malformed colour keeps the default, as TryParse would write 0 (transparent).
+                    int argb;
+                    if (int.TryParse(line.Substring(12).Trim(), out argb)) document.TextColorArgb = argb;
                     index++;
                 }
                 else if (line.StartsWith("ColoreSfondo:", StringComparison.OrdinalIgnoreCase))
                 {
-                    int.TryParse(line.Substring(13).Trim(), out document.BackgroundColorArgb);
+                    int argb;
+                    if (int.TryParse(line.Substring(13).Trim(), out argb)) document.BackgroundColorArgb = argb;
                     index++;
                 }
                 else if (line.StartsWith("Carattere:", StringComparison.OrdinalIgnoreCase))

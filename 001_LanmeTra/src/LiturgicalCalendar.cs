@@ -90,12 +90,10 @@ namespace LanmeTra
             }
             if (day > pentecost && day < advent)
             {
-                // Ordinary Time resumes on the Monday after Pentecost, offset by the number of
-                // weeks already counted before Lent.
-                var firstPart = Math.Max(1, (ashWednesday.AddDays(-1) - baptism.AddDays(1)).Days / 7 + 1);
-                var resumed = pentecost.AddDays(1);
-                var week = firstPart + (day - resumed).Days / 7 + 1;
-                if (day.DayOfWeek == DayOfWeek.Sunday) week = firstPart + (day - resumed).Days / 7 + 1;
+                // After Pentecost the weeks count back from week XXXIV, which ends the day before
+                // Advent; a Sunday opens its week, so it gets one more than the days before it.
+                var week = 34 - (advent - day).Days / 7;
+                if (day.DayOfWeek == DayOfWeek.Sunday) week = 34 - (advent - day).Days / 7 + 1;
                 return OrdinaryDescription(day, week);
             }
 

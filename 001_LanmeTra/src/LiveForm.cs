@@ -256,10 +256,13 @@ namespace LanmeTra
                 }
 
                 // Frame labels with this name go to the back of the z-order, so the buttons placed
-                // over them stay on top.
-                for (int i = 0; i < Controls.Count; i++)
+                // over them stay on top. SendToBack moves a control to the end of the collection,
+                // so a copy is walked.
+                Control[] controls = new Control[Controls.Count];
+                Controls.CopyTo(controls, 0);
+                for (int i = 0; i < controls.Length; i++)
                 {
-                    Control candidate = Controls[i];
+                    Control candidate = controls[i];
                     if (candidate is Label && candidate.Name == "RiquadroComandiLive")
                     {
                         candidate.SendToBack();
@@ -543,7 +546,12 @@ namespace LanmeTra
                 {
                     LayoutPreviewItem item = _designerLayoutItems[i];
                     // Lookup is by control name on this form only, not nested children, and the
-                    // first match wins. Items that produced no control are skipped.
+                    // first match wins. Items without a name or that produced no control are
+                    // skipped.
+                    if (string.IsNullOrEmpty(item.Name))
+                    {
+                        continue;
+                    }
                     Control[] matches = Controls.Find(item.Name, false);
                     if (matches.Length == 0)
                     {

@@ -247,7 +247,9 @@ namespace LanmeTra
                 {
                     LayoutPreviewItem item = _designerPlaylistItems[i];
                     // Controls are found by the Name that ConfigureDesignerPlaylistControl copied
-                    // from the item, so an item whose control was never created is skipped.
+                    // from the item, so an item without a name or whose control was never created
+                    // is skipped.
+                    if (string.IsNullOrEmpty(item.Name)) continue;
                     Control[] found = Controls.Find(item.Name, false);
                     if (found.Length == 0) continue;
                     Control control = found[0];

@@ -1115,7 +1115,7 @@ namespace LanmeTra
             {
                 e.SuppressKeyPress = true;
                 e.Handled = true;
-                JumpBy(SoundFontDisplayDeviceId);
+                JumpBy(-10000);
             }
             else if (e.KeyCode == Keys.Right)
             {

@@ -125,12 +125,12 @@ namespace LanmeTra
         }
 
         /// <summary>
-        /// Application-wide filter for WM_KEYDOWN (0x0100). Returning true swallows the key before
-        /// any window sees it.
+        /// Application-wide filter for WM_KEYDOWN (0x0100), and for WM_SYSKEYDOWN (0x0104), in
+        /// which Alt+F4 arrives. Returning true swallows the key before any window sees it.
         /// </summary>
         public bool PreFilterMessage(ref Message m)
         {
-            if (m.Msg != 0x0100) return false;
+            if (m.Msg != 0x0100 && m.Msg != 0x0104) return false;
 
             // WParam holds only the virtual key code, so Alt is read separately from ModifierKeys.
             Keys key = (Keys)m.WParam.ToInt32();
@@ -146,8 +146,8 @@ namespace LanmeTra
                 }
             }
 
-            // Only Enter and Space go on; every other key passes through untouched.
-            if (key != Keys.Return && key != Keys.Space) return false;
+            // Only Enter and Space without Alt go on; every other key passes through untouched.
+            if (m.Msg != 0x0100 || (key != Keys.Return && key != Keys.Space)) return false;
 
             Form activeForm = ActiveForm;
             // The main form reports its own focused control; any other form is asked for its own.
@@ -825,8 +825,15 @@ namespace LanmeTra
                 dialog.InitialDirectory = Path.GetDirectoryName(path);
                 dialog.FileName = Path.GetFileNameWithoutExtension(path) + " Pulito.mid";
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                MidiInfoWriter.TrimSilenceCopy(path, dialog.FileName, 500, 500);
-                MessageBox.Show(this, "Copia MIDI salvata senza silenzi lunghi iniziali/finali.", "Pulisci silenzi", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                try
+                {
+                    MidiInfoWriter.TrimSilenceCopy(path, dialog.FileName, 500, 500);
+                    MessageBox.Show(this, "Copia MIDI salvata senza silenzi lunghi iniziali/finali.", "Pulisci silenzi", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(this, "Errore durante la creazione della copia:\r\n" + ex.Message, "Pulisci silenzi", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
         }
     }

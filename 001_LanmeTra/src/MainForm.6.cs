@@ -467,7 +467,7 @@ namespace LanmeTra
             _liveWindow.SetTitle(newItem.Name);
             if (_titlePreviewVisible && !_playing) _lyrics.ShowPendingTitle(newItem.Name);
             if (_liveWindow.Visible) RefreshLiveWindow();
-            _customNames[selectedItem.Path] = input.Trim();
+            _customNames[targetPath] = input.Trim();
             SaveCustomNames();
             _playlist.Invalidate();
             SaveState();

@@ -639,6 +639,9 @@ namespace LanmeTra
                 MessageBox.Show(this, "File non trovato: " + path, "Preferiti", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
+            // The current playlist is saved before Preferiti, which may be that playlist, gets the
+            // song, since Preferiti becomes the current one below.
+            SaveCurrentPlaylist();
             string favName = "Preferiti";
             string favPath = Path.Combine(PlaylistFolder, favName + ".txt");
             if (!File.Exists(favPath))
@@ -683,12 +686,14 @@ namespace LanmeTra
             }
 
             LoadPlaylistNames();
-            // The name handler is suppressed here, so this selection neither saves the previous
-            // list nor changes _currentPlaylistName.
+            // The name handler is suppressed here, as the previous list is already saved, so
+            // Preferiti is made the current playlist here.
             _loadingPlaylists = true;
             _playlistNames.SelectedItem = favName;
             _loadingPlaylists = false;
+            _currentPlaylistName = favName;
             LoadCurrentPlaylist();
+            SaveGlobalState();
             MessageBox.Show(this, "Brano aggiunto ai Preferiti.", "Preferiti", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 

@@ -421,10 +421,13 @@ namespace LanmeTra
                 AddDesignerFolderTextSearchButtonIfNeeded();
 
                 // The frame labels are pushed to the back of the z-order so they don't cover the
-                // controls drawn over them.
-                for (int i = 0; i < Controls.Count; i++)
+                // controls drawn over them. SendToBack moves a control to the end of the
+                // collection, so a copy is walked.
+                Control[] controls = new Control[Controls.Count];
+                Controls.CopyTo(controls, 0);
+                for (int i = 0; i < controls.Length; i++)
                 {
-                    Control c = Controls[i];
+                    Control c = controls[i];
                     if (c is Label && (c.Name == "RiquadroPlaylist" || c.Name == "RiquadroTrasferimento" || c.Name == "RiquadroCartelle")) c.SendToBack();
                 }
                 ApplyDesignerPlaylistScaledBounds();

@@ -160,9 +160,12 @@ namespace LanmeTra
                     Control c = CreateDesignerControl(items[i]);
                     if (c != null) Controls.Add(c);
                 }
-                for (int i = 0; i < Controls.Count; i++)
+                // SendToBack moves a control to the end of the collection, so a copy is walked.
+                Control[] controls = new Control[Controls.Count];
+                Controls.CopyTo(controls, 0);
+                for (int i = 0; i < controls.Length; i++)
                 {
-                    Control c = Controls[i];
+                    Control c = controls[i];
                     // This label is a frame drawn around other controls, so it is moved to the
                     // back of the z-order.
                     if (c is Label && c.Name == "RiquadroMidi") c.SendToBack();

@@ -462,9 +462,12 @@ namespace LanmeTra
                 }
 
                 // Il backdrop deve restare dietro ai pulsanti, ma davanti al fondo colore finestra.
-                for (int i = 0; i < Controls.Count; i++)
+                // SendToBack moves a control to the end of the collection, so a copy is walked.
+                Control[] controls = new Control[Controls.Count];
+                Controls.CopyTo(controls, 0);
+                for (int i = 0; i < controls.Length; i++)
                 {
-                    Control control = Controls[i];
+                    Control control = controls[i];
                     // Only Label instances with these names move back; a logo shown as a
                     // PictureBox keeps its place in the z-order.
                     if (control is Label && (control.Name == "RiquadroComandi" || control.Name == "KeyBox" || control.Name == "LogoMelraFen"))
@@ -659,7 +662,8 @@ namespace LanmeTra
                     LayoutPreviewItem item = _designerLayoutItems[i];
                     // Controls are matched by Name, which ConfigureDesignerControl copied from the
                     // item. When two items share a name, only the first control found is moved.
-                    // Items that produced no control are skipped.
+                    // Items without a name or that produced no control are skipped.
+                    if (string.IsNullOrEmpty(item.Name)) continue;
                     Control[] found = Controls.Find(item.Name, false);
                     if (found.Length == 0) continue;
                     Control c = found[0];
@@ -1077,9 +1081,6 @@ namespace LanmeTra
                 _seek.Maximum = 1000;
                 _seek.TickStyle = TickStyle.None;
                 _seek.Margin = new Padding(0, 6, 0, 0);
-                _seek.MouseDown += delegate { if (SeekStarted != null) SeekStarted(this, EventArgs.Empty); };
-                _seek.MouseDown += SeekMouseDown;
-                _seek.MouseUp += delegate { if (SeekFinished != null) SeekFinished(this, EventArgs.Empty); };
                 timePanel.Controls.Add(_seek, 1, 0);
 
                 _remaining.Dock = DockStyle.Fill;
@@ -1091,7 +1092,6 @@ namespace LanmeTra
                 _midiOut.Dock = DockStyle.Fill;
                 _midiOut.DropDownStyle = ComboBoxStyle.DropDownList;
                 _midiOut.Margin = new Padding(0);
-                _midiOut.SelectedIndexChanged += MidiOutSelectedIndexChanged;
 
                 _fontSize.Dock = DockStyle.Fill;
                 _fontSize.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -1101,7 +1101,6 @@ namespace LanmeTra
                 // The handler is attached and the loading flag is clear, so resetting the index
                 // here raises FontSizeStepChanged(0) to listeners.
                 _fontSize.SelectedIndex = 2;
-                _fontSize.SelectedIndexChanged += FontSizeSelectedIndexChanged;
 
                 _layoutScale.Dock = DockStyle.Fill;
                 _layoutScale.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -1110,7 +1109,6 @@ namespace LanmeTra
                 _layoutScale.Items.AddRange(new object[] { "100%", "80%", "60%" });
                 // Likewise raises LayoutScaleChanged(100) to listeners.
                 _layoutScale.SelectedIndex = 0;
-                _layoutScale.SelectedIndexChanged += LayoutScaleSelectedIndexChanged;
 
                 _tempo.Dock = DockStyle.Fill;
                 _tempo.Text = "BPM --";

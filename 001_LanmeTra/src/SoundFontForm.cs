@@ -715,9 +715,10 @@ namespace LanmeTra
                 FormBorderStyle = FormBorderStyle.FixedDialog;
                 MaximizeBox = false;
                 MinimizeBox = false;
-                // With no control box the user can't close the dialog, so it stays up until the
-                // worker completes.
+                // With no control box, and Alt+F4 refused while the worker runs, the user can't
+                // close the dialog, so it stays up until the worker completes.
                 ControlBox = false;
+                FormClosing += delegate(object sender, FormClosingEventArgs e) { if (_worker.IsBusy) e.Cancel = true; };
                 ClientSize = new Size(420, 112);
                 BackColor = AppTheme.AppBackground;
 

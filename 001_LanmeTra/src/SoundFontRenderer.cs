@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -25,6 +26,13 @@ namespace LanmeTra
         /// songs.
         /// </summary>
         private static readonly object CacheSync = new object();
+        /// <summary>
+        /// The temp WAV and transposed MIDI of the renders under way. The lock lets its own thread
+        /// in again, and a render on the UI thread pumps messages, so a handler there may start a
+        /// render that would rewrite these files; it is refused instead.
+        /// </summary>
+        private static readonly HashSet<string> FilesInUse = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private const string RenderInUseMessage = "Conversione SoundFont dello stesso brano gia in corso.";
 
         public static string SoundFontFolder
         {
@@ -92,6 +100,7 @@ namespace LanmeTra
                 if (File.Exists(wav)) return wav;
 
                 string tmp = wav + ".tmp";
+                if (FilesInUse.Contains(tmp)) throw new InvalidOperationException(RenderInUseMessage);
                 // Removes a partial file left by an earlier failed or timed-out render.
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
                 string source = midiPath;
@@ -101,6 +110,7 @@ namespace LanmeTra
                     transposedMidi = Path.Combine(Path.GetTempPath(), "MelraFenSoundFont",
                         "t_" + Path.GetFileNameWithoutExtension(midiPath) + "_" + transpose + ".mid");
                     Directory.CreateDirectory(Path.GetDirectoryName(transposedMidi));
+                    if (FilesInUse.Contains(transposedMidi)) throw new InvalidOperationException(RenderInUseMessage);
                     // The copy's name holds only the file name and the shift. The lock keeps two
                     // renders from writing it at once.
                     MidiInfoWriter.TransposeCopy(midiPath, transposedMidi, transpose);
@@ -108,10 +118,12 @@ namespace LanmeTra
                 }
                 try
                 {
+                    FilesInUse.Add(tmp); FilesInUse.Add(transposedMidi);
                     RenderWav(source, soundFontPath, tmp);
                 }
                 finally
                 {
+                    FilesInUse.Remove(tmp); FilesInUse.Remove(transposedMidi);
                     try { if (transposedMidi != null && File.Exists(transposedMidi)) File.Delete(transposedMidi); } catch { }
                 }
                 // File.Move throws when the target exists, so any file that appeared meanwhile is
@@ -146,6 +158,7 @@ namespace LanmeTra
                 }
 
                 string tmp = wav + ".tmp";
+                if (FilesInUse.Contains(tmp)) throw new InvalidOperationException(RenderInUseMessage);
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
                 string source = midiPath;
                 string transposedMidi = null;
@@ -154,15 +167,18 @@ namespace LanmeTra
                     transposedMidi = Path.Combine(Path.GetTempPath(), "MelraFenSoundFont",
                         "t_" + Path.GetFileNameWithoutExtension(midiPath) + "_" + transpose + ".mid");
                     Directory.CreateDirectory(Path.GetDirectoryName(transposedMidi));
+                    if (FilesInUse.Contains(transposedMidi)) throw new InvalidOperationException(RenderInUseMessage);
                     MidiInfoWriter.TransposeCopy(midiPath, transposedMidi, transpose);
                     source = transposedMidi;
                 }
                 try
                 {
+                    FilesInUse.Add(tmp); FilesInUse.Add(transposedMidi);
                     RenderWav(source, soundFontPath, tmp, progress);
                 }
                 finally
                 {
+                    FilesInUse.Remove(tmp); FilesInUse.Remove(transposedMidi);
                     try { if (transposedMidi != null && File.Exists(transposedMidi)) File.Delete(transposedMidi); } catch { }
                 }
                 if (File.Exists(wav)) File.Delete(wav);

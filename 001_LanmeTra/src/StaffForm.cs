@@ -397,7 +397,7 @@ internal sealed class StaffForm : Form
         private static int NoteToY(int midiNote, int staffTop, int gap, bool bass)
         {
             int refNote = bass ? 53 : 64; // F3 basso, E4 violino
-            int refY = bass ? staffTop : staffTop + gap * 4;
+            int refY = bass ? staffTop + gap : staffTop + gap * 4;
             int step = DiatonicStep(midiNote) - DiatonicStep(refNote);
             return refY - (int)Math.Round(step * gap / 2.0);
         }
@@ -406,7 +406,7 @@ internal sealed class StaffForm : Form
         {
             int octave = midiNote / 12 - 1; int pc = ((midiNote % 12) + 12) % 12;
             // Black keys map to the white key below, so C# shares C's line and only gains a sharp.
-            int basePc = pc <= 1 ? 0 : pc <= 3 ? 1 : pc <= 5 ? 2 : pc <= 6 ? 3 : pc <= 8 ? 4 : pc <= 10 ? 5 : 6;
+            int basePc = pc <= 1 ? 0 : pc <= 3 ? 1 : pc <= 4 ? 2 : pc <= 6 ? 3 : pc <= 8 ? 4 : pc <= 10 ? 5 : 6;
             return octave * 7 + basePc;
         }
 

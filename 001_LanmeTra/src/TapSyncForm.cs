@@ -230,8 +230,7 @@ namespace LanmeTra
         /// </summary>
         public void SetSong(MidiSong song, string path)
         {
-            bool sameFileAndUnsavedTaps = !string.IsNullOrEmpty(_path) &&
-                string.Equals(Path.GetFullPath(_path), Path.GetFullPath(path ?? ""), StringComparison.OrdinalIgnoreCase) &&
+            bool sameFileAndUnsavedTaps = IsForPath(path) &&
                 (_customText || _textDirty || CountDone() > 0);
             _song = song;
             _path = path;
@@ -491,8 +490,8 @@ namespace LanmeTra
         /// <summary>
         /// Copies times from the loaded song into freshly built tokens. It matches the whole
         /// flattened list first, then line by line. A multi-token line gets times only if its
-        /// syllable count matches exactly, otherwise it stays at -1. The jth distinct token line is
-        /// paired with _song.Lines[j], not with its LineIndex.
+        /// syllable count matches exactly, otherwise it stays at -1. Each token line is paired with
+        /// the song line of its LineIndex, as the text holds one line per song line.
         /// </summary>
         private void ApplyTimesFromLoadedSong()
         {
@@ -508,10 +507,10 @@ namespace LanmeTra
             }
 
             List<int> lineIndexes = _tokens.Select(t => t.LineIndex).Distinct().OrderBy(i => i).ToList();
-            for (int j = 0; j < lineIndexes.Count && j < _song.Lines.Count; j++)
+            for (int j = 0; j < lineIndexes.Count && lineIndexes[j] < _song.Lines.Count; j++)
             {
                 int lineIndex = lineIndexes[j];
-                LyricLine line = _song.Lines[j];
+                LyricLine line = _song.Lines[lineIndex];
                 List<TapSyncToken> lineTokens = _tokens.Where(t => t.LineIndex == lineIndex).ToList();
                 if (lineTokens.Count == 0)
                     continue;

@@ -14,6 +14,10 @@ namespace LanmeTra.Tests
             Assert.Equal("Domenica di Pasqua - Anno C", LiturgicalCalendar.GetTodayDescription(new DateTime(2025, 4, 20, 10, 0, 0)));
             Assert.Equal("Natale del Signore", LiturgicalCalendar.GetTodayDescription(new DateTime(2026, 12, 25, 9, 0, 0)));
             Assert.Equal("A", LiturgicalCalendar.GetSundayCycleForDate(new DateTime(2025, 11, 30)));
+            // After Pentecost the weeks count back from XXXIV, and a Sunday opens its week.
+            Assert.Equal("IX Domenica del Tempo Ordinario - Anno B", LiturgicalCalendar.GetTodayDescription(new DateTime(2024, 6, 2, 10, 0, 0)));
+            Assert.Equal("Lunedì della X settimana del Tempo Ordinario - Anno dispari", LiturgicalCalendar.GetTodayDescription(new DateTime(2025, 6, 9, 10, 0, 0)));
+            Assert.Equal("XXXIV Domenica del Tempo Ordinario - Anno C", LiturgicalCalendar.GetTodayDescription(new DateTime(2025, 11, 23, 10, 0, 0)));
         }
 
         [Fact]
@@ -36,6 +40,11 @@ namespace LanmeTra.Tests
             Assert.Equal(80, back.FontSize);
             Assert.Equal(Color.Gold.ToArgb(), back.TextColorArgb);
             Assert.Equal(new[] { "Titolo: prima riga" + Environment.NewLine + "seconda", "terza" }, back.Pages);
+
+            File.WriteAllLines(path, new[] { "ColoreTesto: giallo", "ColoreSfondo: nero", "", "testo" });
+            back = PrayerDocument.Load(path);
+            Assert.Equal(Color.White.ToArgb(), back.TextColorArgb);
+            Assert.Equal(Color.Black.ToArgb(), back.BackgroundColorArgb);
         }
 
         [Fact]

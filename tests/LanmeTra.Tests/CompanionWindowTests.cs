@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -115,6 +117,25 @@ namespace LanmeTra.Tests
                 output.SetSong(song, MidiReaderTests.KarFile(), -1);
                 Assert.Equal(4, mixes.Count);
                 Assert.Empty(mixes.Last().MutedTracks);
+            }
+        }
+
+        [Fact]
+        public void StaffPutsEachNoteOnItsOwnLineOrSpace()
+        {
+            MethodInfo noteToY = typeof(StaffForm).GetNestedType("StaffView", BindingFlags.NonPublic).GetMethod("NoteToY", BindingFlags.NonPublic | BindingFlags.Static);
+            Func<int, bool, int> y = (note, bass) => (int)noteToY.Invoke(null, new object[] { note, 100, 10, bass });
+            Assert.Equal(new[] { 140, 135, 130, 100 }, new[] { y(64, false), y(65, false), y(67, false), y(77, false) });
+            Assert.Equal(new[] { 140, 110, 100 }, new[] { y(43, true), y(53, true), y(57, true) });
+        }
+
+        [Fact]
+        public void HelpDialogShowsItsWholeCloseButton()
+        {
+            using (HelpForm help = new HelpForm())
+            {
+                Button close = help.Controls.OfType<Button>().Single(b => b.Text == "Chiudi");
+                Assert.True(close.Bottom <= help.ClientSize.Height);
             }
         }
     }

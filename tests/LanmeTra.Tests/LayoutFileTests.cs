@@ -1,13 +1,18 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace LanmeTra.Tests
 {
     public class LayoutFileTests
     {
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic;
+
         [Fact]
         public void LoadReadsTemplateItemsAndEscapes()
         {
@@ -74,6 +79,46 @@ namespace LanmeTra.Tests
                 Assert.Equal(template, editor.Template);
                 Assert.Equal(caption, editor.Items.Single(i => i.Name == item).Text);
                 Assert.Equal(uncaptioned, editor.Items.Single(i => i.Name == uncaptioned).Text);
+            }
+        }
+
+        [Theory]
+        [InlineData(typeof(LiveForm), "_designer", "LayoutItems", "ApplyDesignerLiveScaledBounds")]
+        [InlineData(typeof(PlayerForm), "_designer", "LayoutItems", "ApplyDesignerScaledBounds")]
+        [InlineData(typeof(MainForm), "_designerPlaylist", "Items", "ApplyDesignerPlaylistScaledBounds")]
+        public void DesignerScalingSkipsANamelessItemAndScalesTheOthers(Type formType, string fields, string items, string scale)
+        {
+            Assert.NotNull(TestData.Root);
+            using (Form form = (Form)Activator.CreateInstance(formType))
+            {
+                Label frame = new Label { Name = "Riquadro" };
+                form.Controls.Add(frame);
+                form.ClientSize = new Size(800, 400);
+                List<LayoutPreviewItem> layout = new List<LayoutPreviewItem>
+                {
+                    new LayoutPreviewItem { Name = "", Kind = "Label", Bounds = new Rectangle(0, 0, 40, 20), FontName = "Segoe UI", FontSize = 9 },
+                    new LayoutPreviewItem { Name = "Riquadro", Kind = "Label", Bounds = new Rectangle(10, 10, 50, 20), FontName = "Segoe UI", FontSize = 9 }
+                };
+                formType.GetField(fields + "LayoutActive", Any).SetValue(form, true);
+                formType.GetField(fields + "CanvasSize", Any).SetValue(form, new Size(400, 200));
+                formType.GetField(fields + items, Any).SetValue(form, layout);
+
+                formType.GetMethod(scale, Any).Invoke(form, null);
+
+                Assert.Equal(new Rectangle(20, 20, 100, 40), frame.Bounds);
+            }
+        }
+
+        [Fact]
+        public void ReloadingThePlayerLayoutRaisesEachChoiceOnce()
+        {
+            using (PlayerForm player = new PlayerForm())
+            {
+                player.ReloadLayout();
+                List<int> steps = new List<int>();
+                player.FontSizeStepChanged += steps.Add;
+                ((ComboBox)typeof(PlayerForm).GetField("_fontSize", Any).GetValue(player)).SelectedIndex = 3;
+                Assert.Equal(new[] { 1 }, steps);
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace LanmeTra.Tests
@@ -61,6 +62,24 @@ namespace LanmeTra.Tests
             Assert.Equal(new[] { "Canta forte", "(Coro)", "Fine", "( Sync by Test)" }, back.Lines.Select(l => l.Text));
             Assert.Single(back.InfoEvents, e => e.Text == "@WELNEVIA_TAPSYNC");
             Assert.Equal(4, back.InfoEvents.Count(e => e.Text.StartsWith("/") || e.Text.StartsWith("\\")));
+        }
+
+        [Fact]
+        public void TheTapSyncWindowTakesEachLinesTimesFromItsOwnSongLine()
+        {
+            MidiSong song = new MidiSong { Title = "Prova" };
+            song.Lines.Add(new LyricLine { Text = "Can ta", TimeMs = 1000, Syllables = { new LyricSyllable { Text = "Can ", TimeMs = 1000 }, new LyricSyllable { Text = "ta ", TimeMs = 1400 } } });
+            song.Lines.Add(new LyricLine { Text = "", TimeMs = 2000 });
+            song.Lines.Add(new LyricLine { Text = "Re", TimeMs = 3000, Syllables = { new LyricSyllable { Text = "R", TimeMs = 3000 }, new LyricSyllable { Text = "e ", TimeMs = 3200 } } });
+            using (TapSyncForm form = new TapSyncForm(null))
+            {
+                form.SetSong(song, MidiReaderTests.KarFile());
+                List<TapSyncToken> tokens = (List<TapSyncToken>)typeof(TapSyncForm).GetField("_tokens", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                Assert.Equal(new[] { 1000, 1400, 3000 }, tokens.Select(t => t.TimeMs));
+
+                form.SetSong(song, null);
+                Assert.Equal(3, tokens.Count);
+            }
         }
     }
 }
