@@ -237,6 +237,8 @@ namespace LanmeTra
                     item.Text = Unescape(p[7]);
                     item.FontName = Unescape(p[8]);
                     item.FontSize = ToFloat(p[9], 9);
+                    // A size of zero or less, which no Font takes, falls back like an unreadable one.
+                    if (item.FontSize <= 0) item.FontSize = 9;
                     // Only the exact text "1" means bold.
                     item.Bold = p[10] == "1";
                     item.Align = Unescape(p[11]);

@@ -270,9 +270,17 @@ namespace LanmeTra
                 }
 
                 // The first pass runs now. The queued second pass runs on the UI thread after
-                // pending messages, when the form's final client size is in place.
+                // pending messages, when the form's final client size is in place; before the
+                // window exists, as in the constructor, it runs when the form is first shown.
                 ApplyDesignerLiveScaledBounds();
-                BeginInvoke(new Action(ApplyDesignerLiveScaledBounds));
+                if (IsHandleCreated)
+                {
+                    BeginInvoke(new Action(ApplyDesignerLiveScaledBounds));
+                }
+                else
+                {
+                    Shown += delegate { ApplyDesignerLiveScaledBounds(); };
+                }
                 ResumeLayout(true);
                 AppTheme.ApplyToForm(this);
             }
@@ -770,6 +778,7 @@ namespace LanmeTra
             button.Height = 30;
             button.Margin = new Padding(2, 1, 3, 3);
             button.Click += click;
+            _tips.SetToolTip(button, tip);
             AppTheme.StyleButton(button, false);
             row.Controls.Add(button);
             return button;

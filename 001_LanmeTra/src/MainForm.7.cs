@@ -131,7 +131,7 @@ namespace LanmeTra
                         _audio.Seek(Math.Min(posMs, _audio.Length() - 100));
                         _audio.Play();
                     }
-                    catch { }
+                    catch (Exception ex) { MessageBox.Show(this, ex.Message, "SoundFont", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                     finally { Cursor = Cursors.Default; }
                 }
             }
@@ -481,21 +481,20 @@ namespace LanmeTra
                     if (_soundFontPreloadQueued.Contains(key))
                         return;
                     _soundFontPreloadQueued.Add(key);
-                    _soundFontPreloadQueue.Enqueue(path);
+                    _soundFontPreloadQueue.Enqueue(Tuple.Create(path, _soundFontPath, transposeCapture));
                     // Only one worker runs at a time. Later callers just add to its queue.
                     if (_soundFontPreloadWorkerRunning)
                         return;
                     _soundFontPreloadWorkerRunning = true;
                 }
 
-                // The worker uses this SoundFont path and transpose, read when it was started,
-                // instead of reading the fields from another thread.
-                string sf2Capture = _soundFontPath;
+                // Each queued song carries the SoundFont path and transpose read when it was
+                // queued, so the worker does not read the fields from another thread.
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
                     while (true)
                     {
-                        string queued = null;
+                        Tuple<string, string, int> queued = null;
                         lock (_soundFontPreloadSync)
                         {
                             if (_soundFontPreloadQueue.Count == 0)
@@ -508,7 +507,7 @@ namespace LanmeTra
 
                         try
                         {
-                            SoundFontRenderer.RenderTempWav(queued, sf2Capture, transposeCapture);
+                            SoundFontRenderer.RenderTempWav(queued.Item1, queued.Item2, queued.Item3);
                         }
                         catch { }
                     }
@@ -841,7 +840,7 @@ namespace LanmeTra
             if (File.Exists(path))
                 File.Delete(path);
             if (string.Equals(_currentPlaylistName, name, StringComparison.OrdinalIgnoreCase))
-                _currentPlaylistName = "Principale";
+                _currentPlaylistName = File.Exists(Path.Combine(PlaylistFolder, "Principale.txt")) ? "Principale" : Path.GetFileNameWithoutExtension(Directory.GetFiles(PlaylistFolder, "*.txt").OrderBy(f => f).FirstOrDefault() ?? "Principale");
             LoadPlaylistNames();
             _currentPlaylistName = _playlistNames.SelectedItem.ToString();
             LoadCurrentPlaylist();

@@ -42,7 +42,7 @@ namespace LanmeTra
             _help = new HelpForm();
             _video = new VideoForm();
             _soundFontPreloadSync = new object();
-            _soundFontPreloadQueue = new Queue<string>();
+            _soundFontPreloadQueue = new Queue<Tuple<string, string, int>>();
             // Paths compare case-insensitively, as on Windows file systems. "A.mid" and "a.mid"
             // count as one entry in the SoundFont queue set and in the dictionaries below.
             _soundFontPreloadQueued = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -432,9 +432,14 @@ namespace LanmeTra
                 }
                 ApplyDesignerPlaylistScaledBounds();
                 // Bounds are applied once now and queued again on the UI thread, so they are
-                // recomputed after the pending layout work has run.
-                BeginInvoke((Action)ApplyDesignerPlaylistScaledBounds);
-                BeginInvoke((Action)RestartDesignerPlaylistLayoutTimer);
+                // recomputed after the pending layout work has run. From the constructor, before
+                // the window exists, that happens when the form is first shown.
+                if (IsHandleCreated)
+                {
+                    BeginInvoke((Action)ApplyDesignerPlaylistScaledBounds);
+                    BeginInvoke((Action)RestartDesignerPlaylistLayoutTimer);
+                }
+                else Shown += delegate { ApplyDesignerPlaylistScaledBounds(); RestartDesignerPlaylistLayoutTimer(); };
                 ResumeLayout(true);
                 AppTheme.ApplyToForm(this);
             }

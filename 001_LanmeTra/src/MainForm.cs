@@ -51,7 +51,7 @@ namespace LanmeTra
         /// that locks on it always shares one lock.
         /// </summary>
         private readonly object _soundFontPreloadSync;
-        private readonly Queue<string> _soundFontPreloadQueue;
+        private readonly Queue<Tuple<string, string, int>> _soundFontPreloadQueue;
         /// <summary>
         /// A HashSet keeps each entry at most once, so adding a value already present changes
         /// nothing. Held beside the queue, it answers membership without scanning the queue.

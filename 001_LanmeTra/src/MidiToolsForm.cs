@@ -266,8 +266,9 @@ namespace LanmeTra
             for (int i = 0; i < _designerLayoutItems.Count; i++)
             {
                 LayoutPreviewItem item = _designerLayoutItems[i];
-                // Only the first control with this name is resized. Items with no matching control
-                // are skipped.
+                // Only the first control with this name is resized. Items without a name or a
+                // matching control are skipped.
+                if (string.IsNullOrEmpty(item.Name)) continue;
                 Control[] found = Controls.Find(item.Name, false);
                 if (found.Length == 0) continue;
                 Control c = found[0];

@@ -476,8 +476,10 @@ namespace LanmeTra
 
                 ApplyDesignerScaledBounds();
                 // Runs once against the current ClientSize and once more from the message queue,
-                // after pending messages have been handled.
-                BeginInvoke(new Action(ApplyDesignerScaledBounds));
+                // after pending messages have been handled, or when the form is first shown if
+                // its window does not exist yet, as in the constructor.
+                if (IsHandleCreated) BeginInvoke(new Action(ApplyDesignerScaledBounds));
+                else Shown += delegate { ApplyDesignerScaledBounds(); };
                 ResumeLayout(true);
                 AppTheme.ApplyToForm(this);
             }

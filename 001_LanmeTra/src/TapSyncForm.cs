@@ -140,6 +140,7 @@ namespace LanmeTra
             _timer.Interval = 120;
             _timer.Tick += delegate { UpdateStatus(); };
             _timer.Start();
+            Disposed += delegate { _timer.Dispose(); _textChangedTimer.Dispose(); };
             _textChangedTimer.Interval = 650;
             _textChangedTimer.Tick += delegate
             {
@@ -619,8 +620,11 @@ namespace LanmeTra
                 PrepareTokens();
             if (_tokens.Count == 0)
                 return;
+            int previousIndex = _index;
             _index = Math.Max(0, Math.Min(_tokens.Count - 1, _index + delta));
             SelectCurrent();
+            RefreshListItem(previousIndex);
+            RefreshListItem(_index);
             UpdateCurrentLabel();
             FocusForTapping();
         }
@@ -1199,7 +1203,8 @@ namespace LanmeTra
         /// <summary>
         /// Appends the missing signature lines as info lines after the last timed part. Files
         /// without the header or without any parsable time are skipped. A file where as many lines
-        /// already contain a phrase as there are phrases is also skipped.
+        /// already contain a phrase as there are phrases is also skipped, and so is one that already
+        /// holds every phrase.
         /// </summary>
         private static int AppendSignatureToWelneviaKar(string path, List<string> phrases)
         {
@@ -1242,6 +1247,7 @@ namespace LanmeTra
             // time of 180000 gives 181200 and 182800. The slot follows the phrase's position, so a
             // skipped phrase leaves its slot empty.
             int writeTime = lastTime + 1200;
+            bool changedSignature = false;
             for (int p = 0; p < phrases.Count; p++)
             {
                 string line = phrases[p].Trim();
@@ -1262,7 +1268,10 @@ namespace LanmeTra
                     continue;
                 string lineWithSpace = line + " ";
                 lines.Add("WELNEVIA|1|" + ToBase64(line) + "|" + (writeTime + p * 1600) + ":" + ToBase64(lineWithSpace));
+                changedSignature = true;
             }
+            if (!changedSignature)
+                return 0;
             File.WriteAllLines(path, lines.ToArray(), Encoding.UTF8);
             return 1;
         }
@@ -1617,7 +1626,7 @@ namespace LanmeTra
                 }
 
                 int remainingLines = 0;
-                int previousLine = -1;
+                int previousLine = active.LineIndex;
                 for (int i = _index + 1; i < _tokens.Count; i++)
                 {
                     if (_tokens[i].LineIndex != previousLine)
@@ -1707,6 +1716,7 @@ namespace LanmeTra
             using (SolidBrush brush = new SolidBrush(back))
                 e.Graphics.FillRectangle(brush, e.Bounds);
             TextRenderer.DrawText(e.Graphics, _list.Items[e.Index].ToString(), font, e.Bounds, fore, TextFormatFlags.VerticalCenter);
+            if (!ReferenceEquals(font, _list.Font)) font.Dispose();
             e.DrawFocusRectangle();
         }
 
@@ -1731,7 +1741,10 @@ namespace LanmeTra
                 return;
             if (_list.SelectedIndex == _index)
                 return;
+            int previousIndex = _index;
             _index = _list.SelectedIndex;
+            RefreshListItem(previousIndex);
+            RefreshListItem(_index);
             UpdateCurrentLabel();
         }
 
@@ -1779,7 +1792,7 @@ namespace LanmeTra
             StringBuilder b = new StringBuilder();
             foreach (LyricLine line in song.Lines)
             {
-                if (b.Length > 0)
+                if (!ReferenceEquals(line, song.Lines[0]))
                     b.AppendLine();
                 b.Append(line.Text);
             }
