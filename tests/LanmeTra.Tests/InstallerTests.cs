@@ -13,7 +13,7 @@ namespace LanmeTra.Tests
         [Fact]
         public void PayloadScriptInstallsTheProgramForTheUser()
         {
-            string setup = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../002_SelvoVo/bin/Debug/net48/MelraFen2026FreeSetup.exe"));
+            string setup = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../SelvoVo/bin/Debug/net48/MelraFen2026FreeSetup.exe"));
             string work = Path.GetDirectoryName(TestData.NewPath("x"));
             using (Stream payload = Assembly.LoadFile(setup).GetManifestResourceStream("MelraFenPayload.zip"))
             using (ZipArchive zip = new ZipArchive(payload))
