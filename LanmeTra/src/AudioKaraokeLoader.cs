@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
-using System.Runtime.Versioning;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 
 namespace LanmeTra
 {

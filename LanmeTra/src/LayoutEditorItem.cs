@@ -1,9 +1,5 @@
-using System;
 using System.Drawing;
-using System.Drawing.Design;
-using System.Windows.Forms;
 using System.ComponentModel;
-using System.Drawing.Drawing2D;
 
 namespace LanmeTra
 {

@@ -1,6 +1,3 @@
-using System.IO;
-using System.Windows.Forms;
-
 namespace LanmeTra
 {
     /// <summary>

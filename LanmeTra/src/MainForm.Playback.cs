@@ -1,7 +1,5 @@
 using System;
-using System.Drawing.Printing;
 using System.IO;
-using System.Media;
 using System.Threading;
 using System.Windows.Forms;
 

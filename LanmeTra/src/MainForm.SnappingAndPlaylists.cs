@@ -2,11 +2,9 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Media;
 using System.Threading;
 
 namespace LanmeTra

@@ -1,8 +1,6 @@
-using Microsoft.VisualBasic;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace LanmeTra
@@ -11,15 +9,15 @@ namespace LanmeTra
     {
         private const int SoundFontDisplayDeviceId = -10000;
 
-        private readonly System.Windows.Forms.ListBox _playlist;
-        private readonly System.Windows.Forms.ComboBox _playlistNames;
-        private readonly System.Windows.Forms.ListBox _folderFiles;
-        private readonly System.Windows.Forms.TextBox _folderPath;
-        private readonly System.Windows.Forms.TextBox _folderSearch;
+        private readonly ListBox _playlist;
+        private readonly ComboBox _playlistNames;
+        private readonly ListBox _folderFiles;
+        private readonly TextBox _folderPath;
+        private readonly TextBox _folderSearch;
         private Button _folderSearchButton;
         private Button _folderSearchTextButton;
         private readonly ToolTip _tips;
-        private readonly System.Windows.Forms.Label _title;
+        private readonly Label _title;
         private readonly TrackBar _seek;
         private readonly SplitContainer _split;
         private readonly System.Windows.Forms.Timer _timer;

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 namespace LanmeTra {
 internal sealed class LyricSyllable { public int TimeMs; public string Text; }
