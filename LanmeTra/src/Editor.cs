@@ -20,8 +20,8 @@ namespace LanmeTra
 
         public string Title;
         public string Body;
-        public int TextColorArgb = unchecked((int)Color.White.ToArgb());
-        public int BackgroundColorArgb = unchecked((int)Color.Black.ToArgb());
+        public int TextColorArgb = Color.White.ToArgb();
+        public int BackgroundColorArgb = Color.Black.ToArgb();
         /// <summary>
         /// Same starting value as the editor's size spinner. Load and Save clamp it to 16..80.
         /// </summary>

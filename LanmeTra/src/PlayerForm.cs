@@ -610,8 +610,7 @@ namespace LanmeTra
             }
             if (name == "Comandi")
             {
-                Button btn = MakeDesignerButton(item, delegate { if (SecondaryControlsClicked != null) SecondaryControlsClicked(this, EventArgs.Empty); });
-                return btn;
+                return MakeDesignerButton(item, delegate { if (SecondaryControlsClicked != null) SecondaryControlsClicked(this, EventArgs.Empty); });
             }
             if (name == "KeyMinus") { _keyDownButton = MakeDesignerButton(item, delegate { Raise(TransposeDownClicked); }); return _keyDownButton; }
             if (name == "KeyZero") { _keyResetButton = MakeDesignerButton(item, delegate { Raise(TransposeResetClicked); }); return _keyResetButton; }
