@@ -16,7 +16,7 @@ namespace LanmeTra
             Text = "Aiuto - MelraFen 2026 Free"; StartPosition = FormStartPosition.CenterParent; Icon = AppBranding.LoadIcon();
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             ClientSize = new Size(390, 356);
-            BackColor = Color.FromArgb(245, 247, 250);
+            BackColor = AppTheme.AppBackground;
             var logo = AppBranding.LoadHorizontalLogo();
             if (logo != null)
             {

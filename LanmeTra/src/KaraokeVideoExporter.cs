@@ -225,7 +225,7 @@ namespace LanmeTra
             string subtitles=ass.Replace("\\","/").Replace(":","\\:").Replace("'","\\'");
             var psi=new ProcessStartInfo();
             // The colour source never ends, so -shortest stops the output at the end of the audio.
-            psi.FileName=ffmpeg; psi.Arguments="-y -nostdin -f lavfi -i color=c=black:s=1920x1080:r=30 -i "+Quote(wav)+" -vf \"ass='"+subtitles+"'\" -c:v libx264 -preset medium -crf 20 -pix_fmt yuv420p -c:a aac -b:a 192k -shortest "+Quote(output);
+            psi.FileName=ffmpeg; psi.Arguments="-y -nostdin -f lavfi -i color=c=black:s="+VideoWidth+"x"+VideoHeight+":r=30 -i "+Quote(wav)+" -vf \"ass='"+subtitles+"'\" -c:v libx264 -preset medium -crf 20 -pix_fmt yuv420p -c:a aac -b:a 192k -shortest "+Quote(output);
             psi.UseShellExecute=false; psi.CreateNoWindow=true; psi.RedirectStandardError=true; psi.RedirectStandardOutput=true;
             var error=new StringBuilder();
             using(Process p=Process.Start(psi))

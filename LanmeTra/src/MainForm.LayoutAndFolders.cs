@@ -689,8 +689,8 @@ namespace LanmeTra
             if (_folderSearchButton == null) return;
             bool active = !string.IsNullOrWhiteSpace(_folderSearch.Text);
             _folderSearchButton.Text = active ? (_folderSearchInsideText ? "Testo ON" : "Cerca ON") : "Cerca";
-            _folderSearchButton.BackColor = active ? Color.FromArgb(255, 236, 135) : Color.FromArgb(246, 247, 250);
-            _folderSearchButton.ForeColor = active ? Color.FromArgb(120, 50, 0) : Color.FromArgb(35, 42, 55);
+            _folderSearchButton.BackColor = active ? Color.FromArgb(255, 236, 135) : AppTheme.ButtonBackground;
+            _folderSearchButton.ForeColor = active ? Color.FromArgb(120, 50, 0) : AppTheme.TextPrimary;
             // Tag mirrors the current back colour, so keep them in step when changing colours.
             _folderSearchButton.Tag = _folderSearchButton.BackColor;
             // Building the font from the current one changes only the style, so repeated calls
@@ -699,7 +699,7 @@ namespace LanmeTra
             if (_folderSearchTextButton != null)
             {
                 _folderSearchTextButton.BackColor = _folderSearchInsideText ? Color.White : Color.FromArgb(238, 238, 238);
-                _folderSearchTextButton.ForeColor = _folderSearchInsideText ? Color.FromArgb(20, 80, 150) : Color.FromArgb(35, 42, 55);
+                _folderSearchTextButton.ForeColor = _folderSearchInsideText ? Color.FromArgb(20, 80, 150) : AppTheme.TextPrimary;
                 _folderSearchTextButton.Tag = _folderSearchTextButton.BackColor;
                 _folderSearchTextButton.Font = new Font(_folderSearchTextButton.Font, _folderSearchInsideText ? FontStyle.Bold : FontStyle.Regular);
             }

@@ -485,7 +485,7 @@ namespace LanmeTra
         private static bool HasExistingTapSync(MidiSong song)
         {
             return song != null && song.InfoEvents != null &&
-                song.InfoEvents.Any(e => string.Equals(e.Text, "@WELNEVIA_TAPSYNC", StringComparison.Ordinal));
+                song.InfoEvents.Any(e => string.Equals(e.Text, MidiKaraokeReader.TapSyncMarker, StringComparison.Ordinal));
         }
 
         /// <summary>
@@ -1456,7 +1456,7 @@ namespace LanmeTra
             if (_song == null || _song.InfoEvents == null)
                 return new List<int>();
             return _song.InfoEvents
-                .Where(e => e.UsedForKaraoke || string.Equals(e.Text, "@WELNEVIA_TAPSYNC", StringComparison.Ordinal))
+                .Where(e => e.UsedForKaraoke || string.Equals(e.Text, MidiKaraokeReader.TapSyncMarker, StringComparison.Ordinal))
                 .Select(e => e.Id)
                 .ToList();
         }
@@ -1466,7 +1466,7 @@ namespace LanmeTra
             if (_song == null || _song.InfoEvents == null)
                 return new List<int>();
             return _song.InfoEvents
-                .Where(e => e.UsedForKaraoke || string.Equals(e.Text, "@WELNEVIA_TAPSYNC", StringComparison.Ordinal))
+                .Where(e => e.UsedForKaraoke || string.Equals(e.Text, MidiKaraokeReader.TapSyncMarker, StringComparison.Ordinal))
                 .Select(e => e.Track)
                 .Distinct()
                 .ToList();
