@@ -135,10 +135,10 @@ namespace LanmeTra
             Keys key = (Keys)m.WParam.ToInt32();
             if (key == Keys.F4 && (ModifierKeys & Keys.Alt) == Keys.Alt)
             {
-                Form activePreFilter = ActiveForm;
+                Form altF4Window = ActiveForm;
                 // Alt+F4 on any window of the group shuts the whole application down, not just
                 // that window.
-                if (activePreFilter != null && GetMelraFenWindows().Contains(activePreFilter))
+                if (altF4Window != null && GetMelraFenWindows().Contains(altF4Window))
                 {
                     CloseAllFromAnyWindow();
                     return true;

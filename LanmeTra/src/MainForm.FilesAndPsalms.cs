@@ -55,7 +55,7 @@ namespace LanmeTra
             foreach (object item in karaokeTextMatches) _folderFiles.Items.Add(item);
         }
 
-        // v17: navigazione cartelle piu prudente con Unita di rete/NAS lente o disconnesse.
+        // Navigazione cartelle piu prudente con Unita di rete/NAS lente o disconnesse.
         // Non usiamo Directory.EnumerateDirectories/EnumerateFiles direttamente perche,
         // se la spina della rete viene tolta durante l'enumerazione, .NET puo sollevare
         // IOException/OperationCanceledException anche fuori dai catch usuali.

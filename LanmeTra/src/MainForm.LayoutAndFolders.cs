@@ -79,9 +79,9 @@ namespace LanmeTra
                 case "Salmi":
                     // The psalm button is always created so the layout can still find it by name,
                     // and it is only hidden when liturgy is excluded.
-                    Button Salmi = MakeDesignerPlaylistButton(item, delegate { OpenFolderShortcut(PsalmArchiveFolder); });
-                    Salmi.Visible = AppInfo.IncludeLiturgy;
-                    return Salmi;
+                    Button psalms = MakeDesignerPlaylistButton(item, delegate { OpenFolderShortcut(PsalmArchiveFolder); });
+                    psalms.Visible = AppInfo.IncludeLiturgy;
+                    return psalms;
                 default:
                     Label label = new Label();
                     label.AutoEllipsis = true;
@@ -328,12 +328,12 @@ namespace LanmeTra
                 // The window width is the area width minus 120, clamped to 520 to 760 and then
                 // scaled, and it is centred horizontally. The chords and tap-sync windows share
                 // this position and differ only in height.
-                int devotionW = (int)Math.Round(Math.Min(760, Math.Max(520, area.Width - 120)) * layoutScale);
-                int devotionLeft = area.Left + (area.Width - devotionW) / 2;
+                int toolWindowW = (int)Math.Round(Math.Min(760, Math.Max(520, area.Width - 120)) * layoutScale);
+                int toolWindowLeft = area.Left + (area.Width - toolWindowW) / 2;
                 _chords.StartPosition = FormStartPosition.Manual;
-                _chords.Bounds = KeepFormBoundsOnScreen(new Rectangle(devotionLeft, teleprompterTop, devotionW, (int)Math.Round(Math.Min(520, Math.Max(360, area.Bottom - teleprompterTop)) * layoutScale)));
+                _chords.Bounds = KeepFormBoundsOnScreen(new Rectangle(toolWindowLeft, teleprompterTop, toolWindowW, (int)Math.Round(Math.Min(520, Math.Max(360, area.Bottom - teleprompterTop)) * layoutScale)));
                 _tapSync.StartPosition = FormStartPosition.Manual;
-                _tapSync.Bounds = KeepFormBoundsOnScreen(new Rectangle(devotionLeft, teleprompterTop, devotionW, (int)Math.Round(Math.Min(560, Math.Max(420, area.Bottom - teleprompterTop)) * layoutScale)));
+                _tapSync.Bounds = KeepFormBoundsOnScreen(new Rectangle(toolWindowLeft, teleprompterTop, toolWindowW, (int)Math.Round(Math.Min(560, Math.Max(420, area.Bottom - teleprompterTop)) * layoutScale)));
 
                 // The piano window is a third of the area height, clamped to 230 to 300 and
                 // scaled, and sits at the bottom left. The staff window sits directly above it,

@@ -251,7 +251,7 @@ namespace LanmeTra
             _secondaryControlsForm.ColorYellowClicked += (s, ev) => SetLyricsColor("Yellow");
             _secondaryControlsForm.ColorGreenClicked += (s, ev) => SetLyricsColor("LightGreen");
             _secondaryControlsForm.ColorMagentaClicked += (s, ev) => SetLyricsColor("Magenta");
-            _secondaryControlsForm.FontSizeStepChanged += (pct) => ChangeLyricsFontSize(pct);
+            _secondaryControlsForm.FontSizeStepChanged += (step) => ChangeLyricsFontSize(step);
             _secondaryControlsForm.LayoutScaleChanged += (pct) => SetLayoutScalePercent(pct);
 
             _secondaryControlsForm.Show(this);
