@@ -312,10 +312,10 @@ namespace LanmeTra
             DirectoryInfo parent = Directory.GetParent(Application.StartupPath);
             if (parent != null)
             {
-                string repoPath = Path.Combine(parent.FullName, "Layouts", fileName);
-                if (File.Exists(repoPath))
+                string parentLayoutPath = Path.Combine(parent.FullName, "Layouts", fileName);
+                if (File.Exists(parentLayoutPath))
                 {
-                    return repoPath;
+                    return parentLayoutPath;
                 }
             }
 
